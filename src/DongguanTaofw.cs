@@ -12,14 +12,8 @@ using System.Collections.Generic;
 using System.Text;
 using System.Collections;
 using System.Web;
-using Openlab.Common;
-using Openlab.Common.Model;
-using Openlab.Common.Logic;
-using Openlab.Common.Utility;
-using Openlab.Common.Logic.Crawler;
 using Openlab.Utils.Html;
 using Openlab.Utils;
-using HouseCommon.Model;
 namespace HouseClient
 {
     public class DongguanTaofw:HousePostBase
@@ -90,7 +84,7 @@ namespace HouseClient
                 string errroMsg = null;
                 // A login error sits in the response script after a literal backslash-n and middle
                 // dot, up to a quote. When found, login fails with that trimmed text.
-                CrawlHelper.TrySubString(html, "\\n·", "'", out errroMsg);
+                CrawlHelper.TrySubString(html, "\\n·", "'", ref errroMsg);
                 if (string.IsNullOrEmpty(errroMsg) == false)
                 {
                     this.LoginCallback(false, errroMsg.Trim());
@@ -280,10 +274,10 @@ namespace HouseClient
                     string errorMsg = null;
                     // Error text is sought first after a middle dot up to a quote, then inside an
                     // alert call, where literal backslash-n sequences are removed.
-                    CrawlHelper.TrySubString(html, "·", "'", out errorMsg);
+                    CrawlHelper.TrySubString(html, "·", "'", ref errorMsg);
                     if (string.IsNullOrEmpty(errorMsg))
                     {
-                        CrawlHelper.TrySubString(html,"alert('","'",out errorMsg);
+                        CrawlHelper.TrySubString(html,"alert('","'",ref errorMsg);
                         if (string.IsNullOrEmpty(errorMsg) == false)
                         {
                             errorMsg = errorMsg.Replace("\\n","");
@@ -376,7 +370,7 @@ namespace HouseClient
                 try
                 {
                     string imgurl = null;
-                    CrawlHelper.TrySubString(result, "value='", "'", out imgurl);
+                    CrawlHelper.TrySubString(result, "value='", "'", ref imgurl);
                     if (string.IsNullOrEmpty(imgurl) == false)
                     {
                         // An index past picNames or a missing field throws here and is logged, so

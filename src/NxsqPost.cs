@@ -69,7 +69,7 @@ namespace HouseClient
             // posting.
             string formUrl = this.curPage.Form.GetAttributeString("action", string.Empty);
             formUrl = GetContextUrl(loginUrl, formUrl);
-            PostHelper.PostForm(formUrl, loginUrl, this.curPage, null, out body);
+            PostHelper.PostForm(formUrl, loginUrl, this.curPage, null, ref body);
 
             // First success case: the response contains the logged-in notice directly.
             if (body.Contains("已顺利登录"))
@@ -409,7 +409,7 @@ namespace HouseClient
                 string formUrl = this.curPage.Form.GetAttributeString("action", string.Empty);
                 formUrl = GetContextUrl(this.CurUrl, formUrl);
 
-                PostHelper.PostForm(formUrl, this.CurUrl, this.curPage, null, out body);
+                PostHelper.PostForm(formUrl, this.CurUrl, this.curPage, null, ref body);
                 // The submit response does not carry the new listing, so after the "成功" marker the
                 // manager list is read instead. If no "/esf/view_" link is found, success is still
                 // reported with null url and id.

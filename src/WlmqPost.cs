@@ -14,12 +14,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections;
 using System.Web;
-using Openlab.Common;
-using Openlab.Common.Model;
-using Openlab.Common.Logic;
-using Openlab.Common.Utility;
 using Openlab.Utils.Html;
-using HouseCommon.Model;
 namespace HouseClient
 {
     public class WlmqPost : HousePostBase
@@ -142,11 +137,11 @@ namespace HouseClient
             }
             if (string.IsNullOrEmpty(errorMsg))
             {
-                CrawlHelper.TrySubString(body, "alert('", "'", out errorMsg);
+                CrawlHelper.TrySubString(body, "alert('", "'", ref errorMsg);
             }
             if (string.IsNullOrEmpty(errorMsg))
             {
-                CrawlHelper.TrySubString(body, "alert(\"", "\"", out errorMsg);
+                CrawlHelper.TrySubString(body, "alert(\"", "\"", ref errorMsg);
             }
             // The whole body is logged on every call, including when a message was found.
             LogManager.Error(Tag + tag + body);
@@ -389,7 +384,7 @@ namespace HouseClient
                     // UploadCallBack call. The fourth quoted argument of that call is added as
                     // another info_images[] field, so a failed upload is skipped without stopping
                     // the post.
-                    if (body.Contains("上传成功") && CrawlHelper.TrySubString(body, "UploadCallBack", ";", out scripts))
+                    if (body.Contains("上传成功") && CrawlHelper.TrySubString(body, "UploadCallBack", ";", ref scripts))
                     {
                         string[] strs = HouseHelper.Instance.ParseJsParam(scripts,'"');
                         curPage.AddField(new TextField("info_images[]", strs[3]));

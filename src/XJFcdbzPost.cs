@@ -11,10 +11,6 @@
  */
 namespace HouseClient
 {
-    using HouseCommon;
-    using HouseCommon.Collect;
-    using HouseCommon.Db;
-    using Openlab.Common;
     using Openlab.Utils.Html;
     using System;
     using System.Collections;

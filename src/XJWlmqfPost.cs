@@ -62,11 +62,11 @@ namespace HouseClient
                 string url = curPage.Form.GetAttributeString("action", string.Empty);
                 url = GetContextUrl(CurUrl, url);
 
-                PostHelper.PostForm(url, CurUrl, curPage, null, out html);
+                PostHelper.PostForm(url, CurUrl, curPage, null, ref html);
                 if (!string.IsNullOrEmpty(html))
                 {
                     string locationUrl = null;
-                    CrawlHelper.TrySubString(html, "location='", "'", out locationUrl);
+                    CrawlHelper.TrySubString(html, "location='", "'", ref locationUrl);
                     if (!string.IsNullOrEmpty(locationUrl))
                     {
                         locationUrl = GetContextUrl(url, locationUrl);
@@ -274,7 +274,7 @@ namespace HouseClient
 
             string url = GetContextUrl(CurUrl, curPage.Form.GetAttributeString("action", string.Empty));
             string html = null;
-            PostHelper.PostForm(url, CurUrl, curPage, null, out html);
+            PostHelper.PostForm(url, CurUrl, curPage, null, ref html);
             if (!string.IsNullOrEmpty(html))
             {
                 if (html.Contains("成功"))
@@ -342,7 +342,7 @@ namespace HouseClient
                 else
                 {
                     string feedback = null;
-                    CrawlHelper.TrySubString(html, "language='javascript'>alert('", "'", out feedback);
+                    CrawlHelper.TrySubString(html, "language='javascript'>alert('", "'", ref feedback);
                     if (InputImageCodeCallbackHandler != null)
                     {
                         InputImageCodeCallbackHandler.Invoke(true, string.Empty);
@@ -415,7 +415,7 @@ namespace HouseClient
                 try
                 {
                     string picName = null;
-                    CrawlHelper.TrySubString(html, "value='", "'", out picName);
+                    CrawlHelper.TrySubString(html, "value='", "'", ref picName);
                     if (!string.IsNullOrEmpty(picName))
                     {
                         TextField field = curPage.GetFieldByName("img");
@@ -475,7 +475,7 @@ namespace HouseClient
                     LogManager.Error(Tag + "PostHouseData:" + html);
                     HtmlDocument doc = HtmlDocument.Create(html);
                     string resultJs = SuperUploadImage.GetLastJs(doc);
-                    CrawlHelper.TrySubString(resultJs, "alert('", "')", out resultJs);
+                    CrawlHelper.TrySubString(resultJs, "alert('", "')", ref resultJs);
                     PostNext(resultJs);
                 }
             }

@@ -578,7 +578,7 @@ namespace HouseClient
                         this.curPage.SelectRadioByNextText(ips[0], "中介勿扰", 0);
                         }
 
-                    else if (text.Contains(" 配套设施："))
+                    else if (text.Contains("配套设施："))
                         {
                         // Sends at most one BaseService value: the first of basement, gas,
                         // heating, parking space or garage that the listing's facility text

@@ -53,7 +53,7 @@ namespace HouseClient
             string formUrl = this.curPage.Form.GetAttributeString("action", string.Empty);
             formUrl = GetContextUrl(this.loginUrl, formUrl);
 
-            this.PostHelper.PostForm(formUrl, this.CurUrl, this.curPage, null, out body);
+            this.PostHelper.PostForm(formUrl, this.CurUrl, this.curPage, null, ref body);
 
             // The account-area text in the response is the only success test; any other page is
             // treated as a failed login.
@@ -151,7 +151,7 @@ namespace HouseClient
             page.SetValue("Submit2", "删 除");
             page.SetValue("act", "delall");
 
-            base.PostHelper.PostForm(postUrl, this.sellUrl, page, null, out this.mMessage);
+            base.PostHelper.PostForm(postUrl, this.sellUrl, page, null, ref this.mMessage);
             return true;
         }
 
@@ -291,7 +291,7 @@ namespace HouseClient
                 string formUrl = this.curPage.Form.GetAttributeString("action", string.Empty);
                 formUrl = GetContextUrl(this.CurUrl, formUrl);
 
-                this.PostHelper.PostForm(formUrl, this.CurUrl, this.curPage, null, out body);
+                this.PostHelper.PostForm(formUrl, this.CurUrl, this.curPage, null, ref body);
                 // The "发布成功" text marks success. The script's fallback redirect leads to the
                 // account's listing page, and the first xx[] checkbox value there is taken as the
                 // new id; the delete form uses that same name.
