@@ -2,6 +2,9 @@
  * Declares the STA entry point, whose Main has an empty body.
  */
 using System;
+using System.Configuration;
+using System.Windows.Forms;
+using HouseClient;
 
 namespace Ixtalor
 {
@@ -13,6 +16,15 @@ namespace Ixtalor
         [STAThread]
         static void Main()
         {
+            HouseGlobal.CurrentUser = new UserInfo
+            {
+                DisplayName = ConfigurationManager.AppSettings["DisplayName"],
+                Mobile = ConfigurationManager.AppSettings["Mobile"],
+                OICQ = ConfigurationManager.AppSettings["OICQ"],
+                Email = ConfigurationManager.AppSettings["Email"]
+            };
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Openlab.Utils.Html
         public HousePostWebPage(HtmlElement form)
         {
             Form = form;
-            foreach (HtmlElement ele in form.GetElementsByTagName("*"))
+            foreach (HtmlElement ele in form.Node.Descendants().Select(n => new HtmlElement(n)))
             {
                 string name = ele.GetAttributeString("name", string.Empty);
                 if (name.Length == 0 || (ele.TagName != "input" && ele.TagName != "select" && ele.TagName != "textarea"))
