@@ -221,7 +221,14 @@ namespace Openlab.Utils
                 {
                     foreach (KeyValuePair<string, string> header in headers)
                     {
-                        request.Headers[header.Key] = header.Value;
+                        if (string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase))
+                        {
+                            request.ContentType = header.Value;
+                        }
+                        else
+                        {
+                            request.Headers[header.Key] = header.Value;
+                        }
                     }
                 }
                 if (data != null)
