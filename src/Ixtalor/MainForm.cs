@@ -123,7 +123,14 @@ namespace Ixtalor
             }));
             publisher.Completed = () => BeginInvoke(new Action(() => actions.ForEach(b => b.Enabled = true)));
             actions.ForEach(b => b.Enabled = false);
-            rows.ForEach(r => r.Cells["result"].Value = "处理中...");
+            foreach (DataGridViewRow row in rows)
+            {
+                row.Cells["result"].Value = "处理中...";
+                if (action == HousePostAction.Post)
+                {
+                    row.Cells["id"].Value = row.Cells["link"].Value = "";
+                }
+            }
             ThreadPool.QueueUserWorkItem(_ => publisher.Start(action, houses, ids));
         }
     }
