@@ -3,8 +3,6 @@
  * Plain settable properties, so that a listings file can be read with XmlSerializer.
  */
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
-using System.Web;
 using System.Xml.Serialization;
 
 namespace HouseClient
@@ -62,7 +60,7 @@ namespace HouseClient
         [XmlIgnore]
         public string ContentText
         {
-            get { return HttpUtility.HtmlDecode(Regex.Replace(Content ?? string.Empty, "<[^>]*>", string.Empty)); }
+            get { return HouseHelper.Instance.GetInnerText(Content); }
         }
 
         /// <summary>Any kind but a home, a villa, a shop or an office.</summary>

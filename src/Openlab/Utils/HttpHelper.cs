@@ -59,14 +59,7 @@ namespace Openlab.Utils
 
         public string DownloadString(string url, string referer, Dictionary<string, string> headers, ref string body, ref string responseUrl)
         {
-            Uri uri;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
-            {
-                LogManager.Error("HttpHelper: bad url " + url);
-                body = string.Empty;
-                return body;
-            }
-            return DownloadString(uri, referer, headers, ref body, ref responseUrl);
+            return DownloadString(ToUri(url), referer, headers, ref body, ref responseUrl);
         }
 
         public string DownloadString(Uri url, string referer, Dictionary<string, string> headers, ref string body, ref string responseUrl)
