@@ -188,6 +188,7 @@ namespace SiteStubs
                 rows.Append(Row("出租方式：", Radios(p + "rentType", "整租", "合租")));
             }
             rows.Append(Row("小区名称：", Text(p + "houseName")));
+            rows.Append(Row("特色: ", Text("tag1", 8) + Text("tag2", 8) + Text("tag3", 8)));
             rows.Append(Row("详细地址：", region + Text(p + "address", 30)));
             if (kind == "sale")
             {

@@ -93,6 +93,9 @@ namespace Tests
             Assert.Equal("11,1101", stored["path"]);
             Assert.Equal("人民路88号", stored["secondHouseSale.address"]);
             Assert.Equal("三室二厅", stored["secondHouseSale.houseType"]);
+            // Traffic 近地铁,学区房 is split into the 特色 row's tags.
+            Assert.Equal("近地铁", stored["tag1"]);
+            Assert.Equal("学区房", stored["tag2"]);
             Assert.True(site.Files.ContainsKey(stored["secondHouseSale.attachmenta"]));
             Assert.Equal(files + 3, site.Files.Count);
 

@@ -1,5 +1,5 @@
 /*
- * Declares the STA entry point, whose Main has an empty body.
+ * Declares the STA entry point, which fills the agent profile from App.config and runs the main window.
  */
 using System;
 using System.Configuration;
