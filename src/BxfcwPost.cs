@@ -445,8 +445,8 @@ namespace HouseClient
 
         /// <summary>
         /// The callback is stored before validation so that SubmitForm can close or refuse the
-        /// prompt. The check trims the input, but the untrimmed value is what gets submitted. With
-        /// a valid code, nothing happens unless _isLogin is set.
+        /// prompt. The input is trimmed, then checked and submitted. With a valid code, nothing
+        /// happens unless _isLogin is set.
         /// </summary>
         public override void InputImageCodeCallback(string imageCode, Action<bool, string> callback)
         {
@@ -455,7 +455,7 @@ namespace HouseClient
             {
                 if (this._isLogin)
                 {
-                    SubmitForm(imageCode);
+                    SubmitForm(imageCode.Trim());
                 }
             }
             else

@@ -27,6 +27,11 @@ namespace HouseClient
         private HousePostWebPage curPage = null;
         private string Tag = "WlmqPost.";
         /// <summary>
+        /// Response of the last delete post, written by RemoteDeleteHouseData and read by
+        /// DeleteHouseData.
+        /// </summary>
+        private string deleteHtml = null;
+        /// <summary>
         /// Form URLs for ordinary homes. sellUrl is also the page CheckLogin probes.
         /// </summary>
         string sellUrl = "http://www.wlmq.com/post/55.html";
@@ -87,7 +92,7 @@ namespace HouseClient
 
         /// <summary>
         /// Posts comb_id, set to CurDataRefId, with confirm set to 2 to the delete endpoint. The
-        /// response is not read, and the method returns true whatever happens.
+        /// response goes into deleteHtml, and the method returns true when it says "删除成功".
         /// </summary>
         protected override bool RemoteDeleteHouseData()
         {
@@ -97,16 +102,24 @@ namespace HouseClient
             curPage.SetValue("confirm", "2");
             string html = null;
             PostHelper.PostForm(CurUrl,curPage,ref html);
-            return true;
+            deleteHtml = html;
+            return html.Contains("删除成功");
         }
 
         /// <summary>
-        /// Reports success with an empty link and id once the delete request has been sent.
+        /// Reports success with an empty link and id once the site confirms the delete, and
+        /// otherwise the site's message through GetErrorMsg.
         /// </summary>
         protected override void DeleteHouseData()
         {
-            RemoteDeleteHouseData();
-            ItemPostStop(HousePostStatus.Create(true, string.Empty, string.Empty));
+            if (RemoteDeleteHouseData())
+            {
+                ItemPostStop(HousePostStatus.Create(true, string.Empty, string.Empty));
+            }
+            else
+            {
+                PostNext(GetErrorMsg(deleteHtml, "DeleteHouseData:"));
+            }
         }
 
         /// <summary>
@@ -235,7 +248,7 @@ namespace HouseClient
                     else if (title.Contains("名称"))
                     {
                         var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], CrawlHelper.SubString(this.CurrentHouseData.AreaName, 2));
+                        this.curPage.SetFieldValue(tas[0], CrawlHelper.SubString(this.CurrentHouseData.AreaName, 8));
                     }
                     else if (title.Contains("行业"))
                     {

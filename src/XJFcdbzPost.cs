@@ -262,11 +262,11 @@ namespace HouseClient
                 {
                     // The code is upper-cased before being put into the form. For example "ab1c"
                     // is sent as "AB1C".
-                    this.LoginHandler(imageCode.ToUpper());
+                    this.LoginHandler(imageCode.Trim().ToUpper());
                 }
                 else
                 {
-                    this.SubmitForm(imageCode.ToUpper());
+                    this.SubmitForm(imageCode.Trim().ToUpper());
                 }
             }
             else
@@ -484,24 +484,24 @@ namespace HouseClient
         }
 
         /// <summary>
-        /// Power(s, n) returns s^(n-1), so this is (1+num2)·(1+num2)^239 / (1+num2)^238, which is
-        /// (1+num2)^2, about 1.01095.
+        /// Total repaid over the principal for a loan of num monthly instalments at the monthly
+        /// rate num2: num·num2·(1+num2)^num / ((1+num2)^num - 1), about 1.7964.
         /// </summary>
         private double ratio()
         {
             double num = 240.0;
             double num2 = 0.005458333333333333;
-            return (((1.0 + num2) * Power(1.0 + num2, num)) / Power(1.0 + num2, num - 1.0));
+            return ((num * num2 * Power(1.0 + num2, num)) / (Power(1.0 + num2, num) - 1.0));
         }
 
         /// <summary>
-        /// Multiplies s into 1.0 a total of ceil(n-1) times. For whole n ≥ 1 that is s^(n-1):
-        /// Power(2, 4) gives 8, and n ≤ 1 gives 1.
+        /// Multiplies s into 1.0 a total of ceil(n) times. For whole n ≥ 0 that is s^n:
+        /// Power(2, 3) gives 8, and n ≤ 0 gives 1.
         /// </summary>
         private double Power(double s, double n)
         {
             double num = 1.0;
-            for (int i = 0; i < (n - 1.0); i++)
+            for (int i = 0; i < n; i++)
             {
                 num *= s;
             }
@@ -783,8 +783,8 @@ namespace HouseClient
                         this.curPage.SetFieldValue(list11[0], ((int)(this.CurrentHouseData.Price * 0.3)).ToString());
                         double num = (this.CurrentHouseData.Price * 0.7) * 10000.0;
                         // The second input gets 70% of the price, times 10000 and times ratio(),
-                        // divided by 240. For price 100: 700000 × 1.01095 / 240 ≈ 2948.6, which
-                        // the int cast cuts to 2948.
+                        // divided by 240. For price 100: 700000 × 1.7964 / 240 ≈ 5239.6, which
+                        // the int cast cuts to 5239.
                         int num2 = (int)((num * this.ratio()) / 240.0);
                         this.curPage.SetFieldValue(list11[1], num2.ToString());
                     }

@@ -364,7 +364,7 @@ namespace HouseClient
             {
                 if (_isLogin)
                 {
-                    SubmitForm(imageCode);
+                    SubmitForm(imageCode.Trim());
                 }
             }
             else

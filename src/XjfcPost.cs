@@ -88,9 +88,9 @@ namespace HouseClient
                     {
 
                     // The reply is read as a JSON object, and only its result and errormsg keys
-                    // are used.
+                    // are used. A reply that is not one goes to GetErrorMsg.
                     Hashtable ht = JSON.JsonDecode(body) as Hashtable;
-                    if (ht["result"].ToString () == "100")
+                    if (ht != null && ht["result"].ToString () == "100")
                         {
 
                         LoginCallback(true, string.Empty);
@@ -98,7 +98,7 @@ namespace HouseClient
                     else
                         {
 
-                        LoginCallback(false, ht["errormsg"].ToString());
+                        LoginCallback(false, ht != null ? ht["errormsg"].ToString() : GetErrorMsg(body, "LoginProc:"));
                         }
 
 
@@ -444,7 +444,7 @@ namespace HouseClient
                         this.curPage.SetFieldValue(ips[2], CurrentHouseData.HouseType.ToiletCount.ToString());
                         if (ips.Count > 3)
                             {
-                            this.curPage.SelectRadioByNextText(ips[4], CurrentHouseData.Jzjg, 4);
+                            this.curPage.SelectRadioByNextText(ips[3], CurrentHouseData.Jzjg, 4);
                             }
 
 

@@ -124,8 +124,8 @@ namespace HouseClient
 
         /// <summary>
         /// Requests the listing page of the matching kind ("cs" for sale, "cz" for rental) with sid
-        /// set to CurDataRefId. The response is not checked, so success with an empty url and id is
-        /// always reported.
+        /// set to CurDataRefId. Success, with an empty url and id, is reported when the page says
+        /// "刷新成功"; otherwise the site's message goes to PostNext.
         /// </summary>
         protected override void RefreshHouseData()
         {
@@ -133,12 +133,19 @@ namespace HouseClient
             string url = this.sellUrl;
             string postUrl = HousePostBase.GetContextUrl(url, "/hy/" + type + "_view.php?sid="+ this.CurDataRefId +"&page=1");
             string body = this.PostHelper.DownloadString(postUrl, this.CurUrl);
-            this.ItemPostStop(HousePostStatus.Create(true, string.Empty, string.Empty));
+            if (body.Contains("刷新成功"))
+            {
+                this.ItemPostStop(HousePostStatus.Create(true, string.Empty, string.Empty));
+            }
+            else
+            {
+                base.PostNext(this.GetErrorMsg(body, "RefreshHouseData:"));
+            }
         }
 
         /// <summary>
         /// Posts the list page's bulk-delete form with only this listing's id in xx[]. The response
-        /// goes into mMessage, and the method returns true whatever the site replied.
+        /// goes into mMessage, and the method returns true when it says "删除成功".
         /// </summary>
         protected override bool RemoteDeleteHouseData()
         {
@@ -152,12 +159,12 @@ namespace HouseClient
             page.SetValue("act", "delall");
 
             base.PostHelper.PostForm(postUrl, this.sellUrl, page, null, ref this.mMessage);
-            return true;
+            return this.mMessage.Contains("删除成功");
         }
 
         /// <summary>
-        /// Reports success when RemoteDeleteHouseData returns true, and otherwise passes mMessage
-        /// on as the error text.
+        /// Reports success when RemoteDeleteHouseData returns true, and otherwise passes the site's
+        /// message in mMessage on as the error text.
         /// </summary>
         protected override void DeleteHouseData()
         {
@@ -167,7 +174,7 @@ namespace HouseClient
             }
             else
             {
-                base.PostNext(this.mMessage);
+                base.PostNext(this.GetErrorMsg(this.mMessage, "DeleteHouseData:"));
             }
         }
 

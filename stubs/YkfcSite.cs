@@ -148,7 +148,7 @@ namespace SiteStubs
             {
                 var gone = (req.Form.GetValues("xx[]") ?? new string[0]).Select(id => Find(req.User, id)).Where(l => l != null && l.Kind == kind).ToList();
                 gone.ForEach(Delete);
-                script = gone.Count == 0 ? "请选择要删除的房源！" : "成功删除" + gone.Count + "条房源！";
+                script = gone.Count == 0 ? "请选择要删除的房源！" : "删除成功！";
             }
             var sb = new StringBuilder(Header());
             sb.Append("<form name=\"del\" method=\"post\" action=\"" + kind + "_view.php\"><table>");

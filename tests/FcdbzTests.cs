@@ -96,6 +96,9 @@ namespace Tests
             // Traffic 近地铁,学区房 is split into the 特色 row's tags.
             Assert.Equal("近地铁", stored["tag1"]);
             Assert.Equal("学区房", stored["tag2"]);
+            // 30% down; the rest over 240 monthly instalments at 0.5458% a month.
+            Assert.Equal("25", stored["secondHouseSale.downPayment"]);
+            Assert.Equal("4453", stored["secondHouseSale.monthPay"]);
             Assert.True(site.Files.ContainsKey(stored["secondHouseSale.attachmenta"]));
             Assert.Equal(files + 3, site.Files.Count);
 

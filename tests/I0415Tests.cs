@@ -115,6 +115,7 @@ namespace Tests
             Assert.Equal("jz", cookies["jizhu"].Value);
             Assert.All(cookies.Cast<System.Net.Cookie>(), c => Assert.Equal(".i0415.cn/", c.Domain + c.Path));
             Assert.Empty(new i0415Post().GetCookiesFromReponseHead(null, ".i0415.cn"));
+            Assert.Equal("42", new i0415Post().GetCookiesFromReponseHead("sid=42; domain=.i0415.cn; path=/", ".i0415.cn")["sid"].Value);
         }
     }
 }

@@ -34,17 +34,22 @@ namespace Tests
             office.SubType = HouseDataSubType.Office;
             office.OfficeData.Type = "纯写字楼";
             office.Title = "友好路纯写字楼出租";
+            var factory = Drive.Examples()[0];
+            factory.SubType = HouseDataSubType.Factory;
+            factory.SubTypeName = "厂房";
+            factory.AreaName = "北郊工业园";
             houses.Add(shop);
             houses.Add(office);
+            houses.Add(factory);
 
             var results = Drive.Post(Drive.Publisher<WlmqPost>(), houses.ToArray());
 
-            Assert.Equal(4, results.Count);
-            string[] kinds = { "home-sale", "home-rent", "shop-sale", "office-rent" };
-            string[] types = { "住宅", "整租", "临街门面", "纯写字楼" };
-            string[] subAreas = { "101", "201", "101", "201" };
-            string[] prices = { "85", "2500", "85", (2500.0 / 80 / 30).ToString() };
-            for (int i = 0; i < 4; i++)
+            Assert.Equal(5, results.Count);
+            string[] kinds = { "home-sale", "home-rent", "shop-sale", "office-rent", "other-sale" };
+            string[] types = { "住宅", "整租", "临街门面", "纯写字楼", "厂房" };
+            string[] subAreas = { "101", "201", "101", "201", "101" };
+            string[] prices = { "85", "2500", "85", (2500.0 / 80 / 30).ToString(), "85" };
+            for (int i = 0; i < 5; i++)
             {
                 Assert.True(results[i].Success, results[i].Message);
                 Assert.Equal("http://www.wlmq.com/preview/" + results[i].Id + ".html", results[i].Url);
@@ -74,6 +79,10 @@ namespace Tests
             Assert.True(deleted.Success, deleted.Message);
             Assert.Null(site.Find(StubFixture.User, posted.Id));
             Assert.DoesNotContain(site.ListOf(StubFixture.User, null), l => l.Id.ToString() == posted.Id);
+
+            var again = Drive.Run(publisher, HousePostAction.Delete, new[] { house }, new[] { posted.Id }).Single();
+            Assert.False(again.Success);
+            Assert.Equal("信息不存在或已删除", again.Message);
         }
 
         [Fact]
