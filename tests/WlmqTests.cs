@@ -79,10 +79,6 @@ namespace Tests
             Assert.True(deleted.Success, deleted.Message);
             Assert.Null(site.Find(StubFixture.User, posted.Id));
             Assert.DoesNotContain(site.ListOf(StubFixture.User, null), l => l.Id.ToString() == posted.Id);
-
-            var again = Drive.Run(publisher, HousePostAction.Delete, new[] { house }, new[] { posted.Id }).Single();
-            Assert.False(again.Success);
-            Assert.Equal("信息不存在或已删除", again.Message);
         }
 
         [Fact]

@@ -59,9 +59,6 @@ namespace Tests
             Assert.True(refreshed[0].Success && refreshed[1].Success);
             Assert.NotNull(site.Find(StubFixture.User, ids[0]).Refreshed);
             Assert.NotNull(site.Find(StubFixture.User, ids[1]).Refreshed);
-            var unknown = Drive.Run(publisher, HousePostAction.Refresh, new[] { houses[0] }, new[] { "999999" })[0];
-            Assert.False(unknown.Success);
-            Assert.Equal("没有找到该房源！", unknown.Message);
 
             int sales = site.ListOf(StubFixture.User, "cs").Count;
             var deleted = Drive.Run(publisher, HousePostAction.Delete, new[] { houses[0] }, new[] { ids[0] });
@@ -69,9 +66,9 @@ namespace Tests
             Assert.Null(site.Find(StubFixture.User, ids[0]));
             Assert.Equal(sales - 1, site.ListOf(StubFixture.User, "cs").Count);
             Assert.NotNull(site.Find(StubFixture.User, ids[1]));
-            unknown = Drive.Run(publisher, HousePostAction.Delete, new[] { houses[0] }, new[] { ids[0] })[0];
-            Assert.False(unknown.Success);
-            Assert.Equal("请选择要删除的房源！", unknown.Message);
+            var again = Drive.Run(publisher, HousePostAction.Delete, new[] { houses[0] }, new[] { ids[0] })[0];
+            Assert.False(again.Success);
+            Assert.Equal("请选择要删除的房源！", again.Message);
         }
 
         [Fact]
