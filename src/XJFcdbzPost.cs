@@ -38,7 +38,7 @@ namespace HouseClient
         /// Holds the autocomplete entry matched by GetAreaInfo, or null when nothing matched.
         /// WriteForm then falls back to the house data's own text.
         /// </summary>
-        private XJFcdbzPost.FCDBZAreaInfo curAreaInfo = null;
+        private FCDBZAreaInfo curAreaInfo = null;
         /// <summary>
         /// The form currently being filled. It is the login form during LoginProc/LoginHandler and
         /// the listing form during WriteForm/SubmitForm, so a captcha answer is always written into
@@ -100,27 +100,27 @@ namespace HouseClient
             base.PostHelper.HtmEncoding = htmEncoding;
             if (!string.IsNullOrEmpty(source))
             {
-                Hashtable hashtable = JSON.JsonDecode(source) as Hashtable;
-                if ((hashtable != null) && (hashtable["data"] != null))
+                Hashtable reply = JSON.JsonDecode(source) as Hashtable;
+                if ((reply != null) && (reply["data"] != null))
                 {
-                    ArrayList list = hashtable["data"] as ArrayList;
-                    if ((list != null) && (list.Count > 0))
+                    ArrayList entries = reply["data"] as ArrayList;
+                    if ((entries != null) && (entries.Count > 0))
                     {
-                        List<XJFcdbzPost.FCDBZAreaInfo> list2 = new List<XJFcdbzPost.FCDBZAreaInfo>();
-                        foreach (object obj2 in list)
+                        List<FCDBZAreaInfo> areaInfos = new List<FCDBZAreaInfo>();
+                        foreach (object obj in entries)
                         {
-                            Hashtable hashtable2 = obj2 as Hashtable;
+                            Hashtable entry = obj as Hashtable;
                             // Entries with four or fewer keys are skipped. Only fuller entries are
                             // read, since all five keys below are dereferenced.
-                            if (hashtable2.Count > 4)
+                            if (entry.Count > 4)
                             {
-                                XJFcdbzPost.FCDBZAreaInfo item = new XJFcdbzPost.FCDBZAreaInfo();
-                                item.address = hashtable2["address"].ToString();
-                                item.regionId = hashtable2["regionId"].ToString();
-                                item.pathId = hashtable2["pathId"].ToString();
-                                item.name = hashtable2["name"].ToString();
-                                item.region = hashtable2["region"].ToString();
-                                list2.Add(item);
+                                FCDBZAreaInfo item = new FCDBZAreaInfo();
+                                item.address = entry["address"].ToString();
+                                item.regionId = entry["regionId"].ToString();
+                                item.pathId = entry["pathId"].ToString();
+                                item.name = entry["name"].ToString();
+                                item.region = entry["region"].ToString();
+                                areaInfos.Add(item);
                                 // First pass: the name must equal the community name exactly, and
                                 // the house's Wymc must pass ContainsString with the entry's
                                 // region. The first such entry wins and the loop stops.
@@ -136,11 +136,11 @@ namespace HouseClient
                         // the first hit wins.
                         if (this.curAreaInfo == null)
                         {
-                            foreach (XJFcdbzPost.FCDBZAreaInfo info2 in list2)
+                            foreach (FCDBZAreaInfo info in areaInfos)
                             {
-                                if (CrawlHelper.ContainsString(info2.name, this.CurrentHouseData.AreaName) && CrawlHelper.ContainsString(this.CurrentHouseData.Wymc, info2.region))
+                                if (CrawlHelper.ContainsString(info.name, this.CurrentHouseData.AreaName) && CrawlHelper.ContainsString(this.CurrentHouseData.Wymc, info.region))
                                 {
-                                    this.curAreaInfo = info2;
+                                    this.curAreaInfo = info;
                                     break;
                                 }
                             }
@@ -181,33 +181,19 @@ namespace HouseClient
         /// </summary>
         protected void GetLoginCookie()
         {
-            IEnumerator enumerator = base.PostHelper.GetCookiesFromReponseHeadEx(base.PostHelper.BrowseModel.Response.Headers["Set-Cookie"], base.PostHelper.BrowseModel.Response.ResponseUri.Host).GetEnumerator();
-            try
+            foreach (Cookie current in base.PostHelper.GetCookiesFromReponseHeadEx(base.PostHelper.BrowseModel.Response.Headers["Set-Cookie"], base.PostHelper.BrowseModel.Response.ResponseUri.Host))
             {
-                while (enumerator.MoveNext())
+                current.Domain = ".fcdbz.com";
+                Cookie cookie = base.PostHelper.FindCookie("http://www.fcdbz.com", current.Name);
+                // A cookie not yet known is added with path "/". A known one only has its
+                // value replaced, so its other settings stay as they were.
+                if (cookie == null)
                 {
-                    Cookie current = (Cookie)enumerator.Current;
-                    current.Domain = ".fcdbz.com";
-                    Cookie cookie = base.PostHelper.FindCookie("http://www.fcdbz.com", current.Name);
-                    // A cookie not yet known is added with path "/". A known one only has its
-                    // value replaced, so its other settings stay as they were.
-                    if (cookie == null)
-                    {
-                        base.PostHelper.SetCookie(new Cookie(current.Name, current.Value, "/", current.Domain));
-                    }
-                    else
-                    {
-                        cookie.Value = current.Value;
-                    }
+                    base.PostHelper.SetCookie(new Cookie(current.Name, current.Value, "/", current.Domain));
                 }
-            }
-            finally
-            {
-                // The enumerator is disposed in finally whether or not the loop completes.
-                IDisposable disposable = enumerator as IDisposable;
-                if (disposable != null)
+                else
                 {
-                    disposable.Dispose();
+                    cookie.Value = current.Value;
                 }
             }
         }
@@ -218,7 +204,7 @@ namespace HouseClient
         /// two-room, two-living-room text. 4 rooms always gives the four-room text, and 0 or 5+
         /// rooms gives the "unlimited" option.
         /// </summary>
-        private string HouseTypeToUper(HouseType type)
+        private string HouseTypeToUpper(HouseType type)
         {
             if (type.RoomCount == 1)
             {
@@ -327,32 +313,32 @@ namespace HouseClient
                     // the raw post response, and last falls back to the generic form error.
                     string pageContent = HouseHelper.Instance.GetValueByParamName(source, "oThemes", string.Empty);
                     HtmlDocument document = HtmlDocument.Create(pageContent);
-                    string str = null;
+                    string errorMsg = null;
                     foreach (HtmlElement element in document.GetElementsByTagName("span"))
                     {
                         if (CrawlHelper.ContainsString(element.GetAttributeString("style", string.Empty), "red"))
                         {
-                            str = element.Text;
+                            errorMsg = element.Text;
                             break;
                         }
                     }
-                    if (string.IsNullOrEmpty(str))
+                    if (string.IsNullOrEmpty(errorMsg))
                     {
                         document = HtmlDocument.Create(responseResult);
                         HtmlElement elementById = document.GetElementById("errcontent");
                         if (elementById != null)
                         {
-                            str = elementById.Text.Trim();
+                            errorMsg = elementById.Text.Trim();
                         }
-                        if (string.IsNullOrEmpty(str))
+                        if (string.IsNullOrEmpty(errorMsg))
                         {
-                            str = StringResource.FormError;
+                            errorMsg = StringResource.FormError;
                         }
                     }
                     // A message that mentions the captcha is treated as a wrong code. An open
                     // captcha dialog gets a failure so the user can try again; without a dialog
                     // the item is skipped through PostNext.
-                    if (str.IndexOf("验证码") > -1)
+                    if (errorMsg.IndexOf("验证码") > -1)
                     {
                         if (base.InputImageCodeCallbackHandler != null)
                         {
@@ -374,7 +360,7 @@ namespace HouseClient
                             base.InputImageCodeCallbackHandler(true, string.Empty);
                             base.InputImageCodeCallbackHandler = null;
                         }
-                        base.LoginCallback(false, str);
+                        base.LoginCallback(false, errorMsg);
                     }
                 }
             }
@@ -395,7 +381,7 @@ namespace HouseClient
             string data = base.PostHelper.DownloadString(base.CurUrl);
             // The page must be non-empty and contain the login text. Otherwise any non-empty body
             // is logged and the item goes to DoNext.
-            if (((data != null) && (data != string.Empty)) && (data.Contains("登录") && (data != null)))
+            if (!string.IsNullOrEmpty(data) && data.Contains("登录"))
             {
                 // Cookies from the login page response are stored before the form is posted, so
                 // the post carries them.
@@ -407,46 +393,46 @@ namespace HouseClient
                 foreach (HtmlElement element in this.curPage.Form.GetElementsByTagName("p"))
                 {
                     string text = element.Text;
-                    if ((text != null) && (text != string.Empty))
+                    if (!string.IsNullOrEmpty(text))
                     {
                         text = text.Replace(" ", "").Replace("\u00A0\u00A0", "").Replace("\u00A0", "");
                         if (text.Contains("用户名"))
                         {
-                            List<HtmlElement> list3 = element.GetElementsByTagName("input");
+                            List<HtmlElement> elements = element.GetElementsByTagName("input");
                             // The first input in the matching row gets the value; any other input
                             // in that row is left alone.
-                            this.curPage.SetFieldValue(list3[0], base.CurrentSiteUser.UserName);
+                            this.curPage.SetFieldValue(elements[0], base.CurrentSiteUser.UserName);
                         }
                         else if (text.Contains("密码"))
                         {
-                            List<HtmlElement> list4 = element.GetElementsByTagName("input");
-                            this.curPage.SetFieldValue(list4[0], base.CurrentSiteUser.Password);
+                            List<HtmlElement> elements = element.GetElementsByTagName("input");
+                            this.curPage.SetFieldValue(elements[0], base.CurrentSiteUser.Password);
                         }
                         else if (text.Contains("验证码"))
                         {
                             // Only the captcha field's name is remembered here. Its value is
                             // filled in later by LoginHandler.
-                            List<HtmlElement> list5 = element.GetElementsByTagName("input");
-                            TextField field = this.curPage.GetFieldByHtmlElement(list5[0]);
+                            List<HtmlElement> elements = element.GetElementsByTagName("input");
+                            TextField field = this.curPage.GetFieldByHtmlElement(elements[0]);
                             this.imgInputName = field.FieldName;
                         }
                     }
                 }
-                bool flag = true;
+                bool needCode = true;
                 // A hidden "needCode" field with the exact value "false" turns the captcha off,
                 // even when a captcha row exists.
-                TextField fieldByName = this.curPage.GetFieldByName("needCode");
-                if ((fieldByName != null) && (fieldByName.FieldValue == "false"))
+                TextField needCodeField = this.curPage.GetFieldByName("needCode");
+                if ((needCodeField != null) && (needCodeField.FieldValue == "false"))
                 {
-                    flag = false;
+                    needCode = false;
                 }
-                TextField field3 = this.curPage.GetFieldByName("auto");
-                if (field3 != null)
+                TextField autoField = this.curPage.GetFieldByName("auto");
+                if (autoField != null)
                 {
                     // The "auto" checkbox, when present, is always ticked.
-                    field3.Checked = true;
+                    autoField.Checked = true;
                 }
-                if (flag && !string.IsNullOrEmpty(this.imgInputName))
+                if (needCode && !string.IsNullOrEmpty(this.imgInputName))
                 {
                     // The captcha image is fetched now and shown with a login prompt. The login
                     // only continues when the user answers.
@@ -484,14 +470,14 @@ namespace HouseClient
         }
 
         /// <summary>
-        /// Total repaid over the principal for a loan of num monthly instalments at the monthly
-        /// rate num2: num·num2·(1+num2)^num / ((1+num2)^num - 1), about 1.7964.
+        /// Total repaid over the principal for a loan of n monthly instalments at the monthly
+        /// rate r: n·r·(1+r)^n / ((1+r)^n - 1), about 1.7964.
         /// </summary>
         private double ratio()
         {
-            double num = 240.0;
-            double num2 = 0.005458333333333333;
-            return ((num * num2 * Power(1.0 + num2, num)) / (Power(1.0 + num2, num) - 1.0));
+            double months = 240.0;
+            double monthlyRate = 0.005458333333333333;
+            return ((months * monthlyRate * Power(1.0 + monthlyRate, months)) / (Power(1.0 + monthlyRate, months) - 1.0));
         }
 
         /// <summary>
@@ -500,12 +486,12 @@ namespace HouseClient
         /// </summary>
         private double Power(double s, double n)
         {
-            double num = 1.0;
+            double result = 1.0;
             for (int i = 0; i < n; i++)
             {
-                num *= s;
+                result *= s;
             }
-            return num;
+            return result;
         }
 
         /// <summary>
@@ -569,7 +555,7 @@ namespace HouseClient
             }
             else if (source.Contains("发布成功"))
             {
-                string serialNumber = string.Empty;
+                string viewUrl = string.Empty;
                 this.curDoc = HtmlDocument.Create(source);
                 foreach (HtmlElement element in this.curDoc.GetElementsByTagName("a"))
                 {
@@ -577,7 +563,7 @@ namespace HouseClient
                     // listing" or "view info". If none matches, the link stays empty.
                     if (!string.IsNullOrEmpty(element.Text) && (element.Text.Contains("查看房源") || element.Text.Contains("查看信息")))
                     {
-                        serialNumber = element.GetAttributeString("href", string.Empty);
+                        viewUrl = element.GetAttributeString("href", string.Empty);
                         break;
                     }
                 }
@@ -588,13 +574,13 @@ namespace HouseClient
                 }
                 // The member list page for sale or rent listings is requested after a successful
                 // post.
-                string str3 = (this.CurrentHouseData.DataType == HouseDataType.Sell) ? "/member/second/sale/Com_list.do" : "/member/second/let/Com_list.do";
-                str3 = HousePostBase.GetContextUrl(base.CurUrl, str3);
-                source = base.PostHelper.DownloadString(str3);
-                string idSub = HouseIdHelper.Substring(serialNumber, '/', '.');
+                string listUrl = (this.CurrentHouseData.DataType == HouseDataType.Sell) ? "/member/second/sale/Com_list.do" : "/member/second/let/Com_list.do";
+                listUrl = HousePostBase.GetContextUrl(base.CurUrl, listUrl);
+                source = base.PostHelper.DownloadString(listUrl);
+                string idSub = HouseIdHelper.Substring(viewUrl, '/', '.');
                 // The item is finished as a success with the link made absolute against CurUrl.
                 // The id is cut from the href with HouseIdHelper using '/' and '.' as bounds.
-                base.ItemPostStop(HousePostStatus.Create(true, HousePostBase.GetContextUrl(base.CurUrl, serialNumber), idSub));
+                base.ItemPostStop(HousePostStatus.Create(true, HousePostBase.GetContextUrl(base.CurUrl, viewUrl), idSub));
             }
             else if (source.Contains("用户登录"))
             {
@@ -628,7 +614,7 @@ namespace HouseClient
 
         /// <summary>
         /// Uploads at most the first six images, one request each, with the same fixed form
-        /// parameters.
+        /// parames.
         /// </summary>
         private void UploadImages()
         {
@@ -651,18 +637,18 @@ namespace HouseClient
             string postUrl = HousePostBase.GetContextUrl(base.CurUrl, "/member/core/common/UploadImg.do");
             foreach (HouseImage image in allImages)
             {
-                string s = base.UploadImage(image, parames, null, postUrl, base.CurUrl, "uploadFile", "image/jpeg");
-                string str3 = null;
+                string reply = base.UploadImage(image, parames, null, postUrl, base.CurUrl, "uploadFile", "image/jpeg");
+                string imagePath = null;
                 // The upload reply is cut between "').value='" and the next quote. A reply without
                 // that pattern is ignored.
-                if (CrawlHelper.TrySubString(s, "').value='", "'", ref str3))
+                if (CrawlHelper.TrySubString(reply, "').value='", "'", ref imagePath))
                 {
-                    TextField fieldByName = this.curPage.GetFieldByName("secondHouseSale.attachmenta");
+                    TextField attachmentField = this.curPage.GetFieldByName("secondHouseSale.attachmenta");
                     // Only the first value found is kept in "secondHouseSale.attachmenta". Later
                     // uploads never overwrite it, and neither does a value the form already had.
-                    if ((fieldByName == null) || string.IsNullOrEmpty(fieldByName.FieldValue))
+                    if ((attachmentField == null) || string.IsNullOrEmpty(attachmentField.FieldValue))
                     {
-                        this.curPage.SetValue("secondHouseSale.attachmenta", str3);
+                        this.curPage.SetValue("secondHouseSale.attachmenta", imagePath);
                     }
                 }
             }
@@ -694,55 +680,55 @@ namespace HouseClient
             foreach (HtmlElement element in this.curPage.Form.GetElementsByTagName("tr"))
             {
                 string text = element.Text;
-                if ((text != null) && (text != string.Empty))
+                if (!string.IsNullOrEmpty(text))
                 {
-                    // "标题：" also matches the longer listing-title label. The title is cut to 0x19,
-                    // that is 25, characters.
+                    // "标题：" also matches the longer listing-title label. The title is cut to 25
+                    // characters.
                     if (text.Contains("标题："))
                     {
-                        List<HtmlElement> list4 = element.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list4[0], CrawlHelper.SubString(this.CurrentHouseData.Title, 0x19));
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], CrawlHelper.SubString(this.CurrentHouseData.Title, 25));
                     }
                     else if (text.Contains("出租方式："))
                     {
-                        List<HtmlElement> list5 = element.GetElementsByTagName("input");
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
                         // The radio is picked by the text that follows it: "whole" for a
                         // whole-unit rent, otherwise "shared".
-                        this.curPage.SelectRadioByNextText(list5[0], (this.CurrentHouseData.RentData.RentType == RentType.Whole) ? "整" : "合", 0);
+                        this.curPage.SelectRadioByNextText(elements[0], (this.CurrentHouseData.RentData.RentType == RentType.Whole) ? "整" : "合", 0);
                     }
                     else if (text.Contains("特色: "))
                     {
-                        List<HtmlElement> list6 = element.GetElementsByTagName("input");
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
                         if (!string.IsNullOrEmpty(this.CurrentHouseData.Traffic))
                         {
                             // Traffic is split on commas into numbered fields. For example "a,b,c"
                             // sets tag1=a, tag2=b, tag3=c, with no limit on the count.
-                            string[] bqs = this.CurrentHouseData.Traffic.Trim().Split(new char[] { ',' });
+                            string[] tags = this.CurrentHouseData.Traffic.Trim().Split(new char[] { ',' });
                             int i = 0;
-                            foreach (string str2 in new List<string>(bqs))
+                            foreach (string tag in tags)
                             {
                                 i++;
-                                this.curPage.SetValue("tag" + i.ToString(), str2);
+                                this.curPage.SetValue("tag" + i.ToString(), tag);
                             }
                         }
                     }
                     else if (text.Contains("详细地址："))
                     {
-                        List<HtmlElement> list7 = element.GetElementsByTagName("select");
+                        List<HtmlElement> elements = element.GetElementsByTagName("select");
                         // With a matched community, the region select gets its regionId and the
                         // address input its address. Without one, the region is chosen by the Wymc
                         // text and the house's own address is cut to 25 characters.
                         if (this.curAreaInfo != null)
                         {
-                            this.curPage.SetFieldValue(list7[0], this.curAreaInfo.regionId);
-                            list7 = element.GetElementsByTagName("input");
-                            this.curPage.SetFieldValue(list7[0], this.curAreaInfo.address);
+                            this.curPage.SetFieldValue(elements[0], this.curAreaInfo.regionId);
+                            elements = element.GetElementsByTagName("input");
+                            this.curPage.SetFieldValue(elements[0], this.curAreaInfo.address);
                         }
                         else
                         {
-                            this.curPage.SetSelectByText(list7[0], this.CurrentHouseData.Wymc, 1);
-                            list7 = element.GetElementsByTagName("input");
-                            this.curPage.SetFieldValue(list7[0], CrawlHelper.SubString(this.CurrentHouseData.Address, 0x19));
+                            this.curPage.SetSelectByText(elements[0], this.CurrentHouseData.Wymc, 1);
+                            elements = element.GetElementsByTagName("input");
+                            this.curPage.SetFieldValue(elements[0], CrawlHelper.SubString(this.CurrentHouseData.Address, 25));
                         }
                         if (this.CurrentHouseData.DataType == HouseDataType.Sell)
                         {
@@ -751,77 +737,77 @@ namespace HouseClient
                     }
                     else if (text.Contains("年代："))
                     {
-                        List<HtmlElement> list8 = element.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list8[0], this.CurrentHouseData.HouseAge.ToString());
-                        list8 = element.GetElementsByTagName("select");
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], this.CurrentHouseData.HouseAge.ToString());
+                        elements = element.GetElementsByTagName("select");
                         // The four selects are filled only when the row has more than three
                         // selects. Otherwise only the year input is set.
-                        if (list8.Count > 3)
+                        if (elements.Count > 3)
                         {
-                            this.curPage.SetSelectByText(list8[0], this.CurrentHouseData.SubTypeName, 1);
-                            this.curPage.SetSelectByText(list8[1], this.CurrentHouseData.ShortGanjiFitmentType, 2);
-                            this.curPage.SetSelectByText(list8[2], this.CurrentHouseData.HouseOri, 1);
-                            this.curPage.SetSelectByText(list8[3], this.CurrentHouseData.Jzjg, 1);
+                            this.curPage.SetSelectByText(elements[0], this.CurrentHouseData.SubTypeName, 1);
+                            this.curPage.SetSelectByText(elements[1], this.CurrentHouseData.ShortGanjiFitmentType, 2);
+                            this.curPage.SetSelectByText(elements[2], this.CurrentHouseData.HouseOri, 1);
+                            this.curPage.SetSelectByText(elements[3], this.CurrentHouseData.Jzjg, 1);
                         }
                     }
                     else if (text.Contains("小区名称："))
                     {
-                        List<HtmlElement> list9 = element.GetElementsByTagName("input");
-                        string s = (this.curAreaInfo != null) ? this.curAreaInfo.name : CrawlHelper.SubString(this.CurrentHouseData.AreaName, 0x19);
-                        this.curPage.SetFieldValue(list9[0], s);
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        string areaName = (this.curAreaInfo != null) ? this.curAreaInfo.name : CrawlHelper.SubString(this.CurrentHouseData.AreaName, 25);
+                        this.curPage.SetFieldValue(elements[0], areaName);
                     }
                     else if (text.Contains("物业类型："))
                     {
-                        List<HtmlElement> list10 = element.GetElementsByTagName("input");
-                        this.curPage.SelectRadioByNextText(list10[0], this.CurrentHouseData.SubTypeName, 1);
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SelectRadioByNextText(elements[0], this.CurrentHouseData.SubTypeName, 1);
                     }
                     else if (text.Contains("首付:"))
                     {
-                        List<HtmlElement> list11 = element.GetElementsByTagName("input");
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
                         // The first input gets 30% of the price, cut to an integer: price 100
                         // gives 30.
-                        this.curPage.SetFieldValue(list11[0], ((int)(this.CurrentHouseData.Price * 0.3)).ToString());
-                        double num = (this.CurrentHouseData.Price * 0.7) * 10000.0;
+                        this.curPage.SetFieldValue(elements[0], ((int)(this.CurrentHouseData.Price * 0.3)).ToString());
+                        double loan = (this.CurrentHouseData.Price * 0.7) * 10000.0;
                         // The second input gets 70% of the price, times 10000 and times ratio(),
                         // divided by 240. For price 100: 700000 × 1.7964 / 240 ≈ 5239.6, which
                         // the int cast cuts to 5239.
-                        int num2 = (int)((num * this.ratio()) / 240.0);
-                        this.curPage.SetFieldValue(list11[1], num2.ToString());
+                        int monthPay = (int)((loan * this.ratio()) / 240.0);
+                        this.curPage.SetFieldValue(elements[1], monthPay.ToString());
                     }
                     else if (text.Contains("楼层："))
                     {
-                        List<HtmlElement> list12 = element.GetElementsByTagName("input");
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
                         // This row holds three inputs in a fixed order: area, the floor, then the
                         // number of floors. A fourth value, the house type, goes into the row's
                         // first select.
-                        this.curPage.SetFieldValue(list12[0], this.CurrentHouseData.BuildArea.ToString());
-                        this.curPage.SetFieldValue(list12[1], this.CurrentHouseData.HouseFloor.ProFloor.ToString());
-                        this.curPage.SetFieldValue(list12[2], this.CurrentHouseData.HouseFloor.FloorNum.ToString());
-                        list12 = element.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(list12[0], this.HouseTypeToUper(this.CurrentHouseData.HouseType), 1);
+                        this.curPage.SetFieldValue(elements[0], this.CurrentHouseData.BuildArea.ToString());
+                        this.curPage.SetFieldValue(elements[1], this.CurrentHouseData.HouseFloor.ProFloor.ToString());
+                        this.curPage.SetFieldValue(elements[2], this.CurrentHouseData.HouseFloor.FloorNum.ToString());
+                        elements = element.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(elements[0], this.HouseTypeToUpper(this.CurrentHouseData.HouseType), 1);
                     }
                     else if (text.Contains("户型："))
                     {
-                        List<HtmlElement> list13 = element.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(list13[0], this.HouseTypeToUper(this.CurrentHouseData.HouseType), 1);
-                        list13 = element.GetElementsByTagName("input");
-                        if (list13.Count > 0)
+                        List<HtmlElement> elements = element.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(elements[0], this.HouseTypeToUpper(this.CurrentHouseData.HouseType), 1);
+                        elements = element.GetElementsByTagName("input");
+                        if (elements.Count > 0)
                         {
-                            this.curPage.SetFieldValue(list13[0], this.CurrentHouseData.BuildArea.ToString());
+                            this.curPage.SetFieldValue(elements[0], this.CurrentHouseData.BuildArea.ToString());
                         }
                     }
                     else if (text.Contains("商圈："))
                     {
-                        List<HtmlElement> list14 = element.GetElementsByTagName("select");
+                        List<HtmlElement> elements = element.GetElementsByTagName("select");
                         // Both selects in this row are always set to the "unlimited" option,
                         // whatever the house data says.
-                        this.curPage.SetSelectByText(list14[0], "不限", 0);
-                        this.curPage.SetSelectByText(list14[1], "不限", 0);
+                        this.curPage.SetSelectByText(elements[0], "不限", 0);
+                        this.curPage.SetSelectByText(elements[1], "不限", 0);
                     }
                     else if (text.Contains("面积："))
                     {
-                        List<HtmlElement> list15 = element.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list15[0], this.CurrentHouseData.BuildArea.ToString());
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], this.CurrentHouseData.BuildArea.ToString());
                         if (this.CurrentHouseData.DataType == HouseDataType.Sell)
                         {
                             this.curPage.SetValue("secondHouseSale.totalPrice", this.CurrentHouseData.Price.ToString());
@@ -829,85 +815,85 @@ namespace HouseClient
                     }
                     else if (text.Contains("建筑类型："))
                     {
-                        List<HtmlElement> list16 = element.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list16[0], this.CurrentHouseData.HouseAgeShort.ToString());
-                        list16 = element.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(list16[0], this.CurrentHouseData.JZWX, 1);
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], this.CurrentHouseData.HouseAgeShort.ToString());
+                        elements = element.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(elements[0], this.CurrentHouseData.JZWX, 1);
                     }
                     else if (text.Contains("金："))
                     {
-                        List<HtmlElement> list17 = element.GetElementsByTagName("input");
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
                         // The rent is set by field name, "houseLet.rent", rather than through the
                         // row's inputs.
                         this.curPage.SetValue("houseLet.rent", this.CurrentHouseData.Price.ToString());
                     }
                     else if (text.Contains("总价："))
                     {
-                        List<HtmlElement> list18 = element.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list18[0], this.CurrentHouseData.Price.ToString());
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], this.CurrentHouseData.Price.ToString());
                         // The price goes into the second input only when the row has more than two
                         // inputs.
-                        if (list18.Count > 2)
+                        if (elements.Count > 2)
                         {
-                            this.curPage.SetFieldValue(list18[1], this.CurrentHouseData.Price.ToString());
+                            this.curPage.SetFieldValue(elements[1], this.CurrentHouseData.Price.ToString());
                         }
                     }
                     else if (text.Contains("朝向："))
                     {
-                        List<HtmlElement> list19 = element.GetElementsByTagName("input");
-                        this.curPage.SelectRadioByNextText(list19[0], this.CurrentHouseData.HouseOri, 1);
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SelectRadioByNextText(elements[0], this.CurrentHouseData.HouseOri, 1);
                     }
                     else if (text.Contains("设施：") || text.Contains("设备："))
                     {
-                        List<HtmlElement> list20 = element.GetElementsByTagName("input");
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
                         // The first checkbox group is ticked from the rent data's HouseHave
                         // values. Villas, shops and offices also tick the second group by parent
                         // text from their own lists.
-                        this.curPage.SelectedCheckboxByValues(list20[0], this.CurrentHouseData.RentData.HouseHave);
+                        this.curPage.SelectedCheckboxByValues(elements[0], this.CurrentHouseData.RentData.HouseHave);
                         if (this.CurrentHouseData.SubType == HouseDataSubType.Villa)
                         {
-                            this.curPage.SelectedCheckboxByParentText(list20[1], this.CurrentHouseData.VillaData.HaveList);
+                            this.curPage.SelectedCheckboxByParentText(elements[1], this.CurrentHouseData.VillaData.HaveList);
                         }
                         else if (this.CurrentHouseData.SubType == HouseDataSubType.Shop)
                         {
-                            this.curPage.SelectedCheckboxByParentText(list20[1], this.CurrentHouseData.ShopData.BaseService);
+                            this.curPage.SelectedCheckboxByParentText(elements[1], this.CurrentHouseData.ShopData.BaseService);
                         }
                         else if (this.CurrentHouseData.SubType == HouseDataSubType.Office)
                         {
-                            this.curPage.SelectedCheckboxByParentText(list20[1], this.CurrentHouseData.OfficeData.BaseService);
+                            this.curPage.SelectedCheckboxByParentText(elements[1], this.CurrentHouseData.OfficeData.BaseService);
                         }
                     }
                     else if (text.Contains("支付方式："))
                     {
-                        List<HtmlElement> list21 = element.GetElementsByTagName("input");
-                        this.curPage.SelectRadioByNextText(list21[0], this.GetPayType(), 0);
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SelectRadioByNextText(elements[0], this.GetPayType(), 0);
                     }
                     else if (text.Contains("装修情况："))
                     {
-                        List<HtmlElement> list22 = element.GetElementsByTagName("input");
-                        this.curPage.SelectRadioByNextText(list22[0], this.CurrentHouseData.ShortFitmentType, 3);
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SelectRadioByNextText(elements[0], this.CurrentHouseData.ShortFitmentType, 3);
                     }
                     else if (text.Contains("有效期："))
                     {
-                        List<HtmlElement> list23 = element.GetElementsByTagName("input");
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
                         // The validity radio is always set to the one with value "2".
-                        this.curPage.SelectedRadioByValue(list23[0], "2");
+                        this.curPage.SelectedRadioByValue(elements[0], "2");
                     }
                     else if (text.Contains("联系人："))
                     {
-                        List<HtmlElement> list24 = element.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(list24[0], HouseGlobal.CurrentUser.DisplayName);
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(elements[0], HouseGlobal.CurrentUser.DisplayName);
                     }
                     else if (text.Contains("联系电话："))
                     {
-                        List<HtmlElement> list25 = element.GetElementsByTagName("input");
-                        if (list25.Count > 0)
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        if (elements.Count > 0)
                         {
                             // Any error while setting the phone number is swallowed, so the
                             // remaining rows are still filled.
                             try
                             {
-                                this.curPage.SetFieldValue(list25[0], base.MobileNo);
+                                this.curPage.SetFieldValue(elements[0], base.MobileNo);
                             }
                             catch (Exception)
                             {
@@ -916,23 +902,22 @@ namespace HouseClient
                     }
                     else if (text.Contains("其他说明："))
                     {
-                        List<HtmlElement> list26 = element.GetElementsByTagName("textarea");
+                        List<HtmlElement> elements = element.GetElementsByTagName("textarea");
                         // The description is cut to 450 characters.
-                        this.curPage.SetFieldValue(list26[0], CrawlHelper.SubString(this.CurrentHouseData.ContentText, 450));
+                        this.curPage.SetFieldValue(elements[0], CrawlHelper.SubString(this.CurrentHouseData.ContentText, 450));
                     }
                     else if (text.Contains("验证码"))
                     {
                         // Only the captcha input's name is recorded here. Its presence decides
                         // below whether the user is asked for a code.
-                        List<HtmlElement> list27 = element.GetElementsByTagName("input");
-                        TextField field = this.curPage.GetFieldByHtmlElement(list27[0]);
+                        List<HtmlElement> elements = element.GetElementsByTagName("input");
+                        TextField field = this.curPage.GetFieldByHtmlElement(elements[0]);
                         this.imgInputName = field.FieldName;
                     }
                 }
             }
-            // Waits 0x2710 ms, which is 10 seconds, on the calling thread before submitting or
-            // asking for the captcha.
-            Thread.Sleep(0x2710);
+            // Waits 10 seconds on the calling thread before submitting or asking for the captcha.
+            Thread.Sleep(10000);
             if (!string.IsNullOrEmpty(this.imgInputName))
             {
                 // The answer comes back through InputImageCodeCallback. Because the user is logged
