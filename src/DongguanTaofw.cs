@@ -81,13 +81,13 @@ namespace HouseClient
             PostHelper.PostForm(url, CurUrl, curPage, null, ref html);
             if (string.IsNullOrEmpty(html) == false)
             {
-                string errroMsg = null;
+                string errorMsg = null;
                 // A login error sits in the response script after a literal backslash-n and middle
                 // dot, up to a quote. When found, login fails with that trimmed text.
-                CrawlHelper.TrySubString(html, "\\n·", "'", ref errroMsg);
-                if (string.IsNullOrEmpty(errroMsg) == false)
+                CrawlHelper.TrySubString(html, "\\n·", "'", ref errorMsg);
+                if (string.IsNullOrEmpty(errorMsg) == false)
                 {
-                    this.LoginCallback(false, errroMsg.Trim());
+                    this.LoginCallback(false, errorMsg.Trim());
                     return;
                 }
                 // The admin marker means success. CurUrl becomes the helper's current Url so frame
@@ -138,56 +138,56 @@ namespace HouseClient
                 {
                     if (title.Contains("所属区域："))
                     {
-                        var tas = ele.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(tas[0], this.CurrentHouseData.Wymc, 1);
+                        var selects = ele.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(selects[0], this.CurrentHouseData.Wymc, 1);
                     }
                     else if (title.Contains("标题："))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        // The title is passed through CrawlHelper.Filter1, stripped of spaces and
-                        // cut to 20.
-                        this.curPage.SetFieldValue(tas[0], CrawlHelper.SubString(CrawlHelper.Filter1(this.CurrentHouseData.Title).Replace(" ",""), 20));
+                        var inputs = ele.GetElementsByTagName("input");
+                        // The title is passed through CrawlHelper.FilterSpecialChars, stripped of
+                        // spaces and cut to 20.
+                        this.curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(CrawlHelper.FilterSpecialChars(this.CurrentHouseData.Title).Replace(" ",""), 20));
                     }
                     else if (title.Contains("小区地址："))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], CrawlHelper.SubString(this.CurrentHouseData.AreaName, 20));
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(this.CurrentHouseData.AreaName, 20));
                     }
                     else if (title.Contains("户型："))
                     {
                         // The layout row holds three inputs in order: rooms, halls, toilets.
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], this.CurrentHouseData.HouseType.RoomCount.ToString());
-                        this.curPage.SetFieldValue(tas[1], this.CurrentHouseData.HouseType.OfficeCount.ToString());
-                        this.curPage.SetFieldValue(tas[2], this.CurrentHouseData.HouseType.ToiletCount.ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], this.CurrentHouseData.HouseType.RoomCount.ToString());
+                        this.curPage.SetFieldValue(inputs[1], this.CurrentHouseData.HouseType.OfficeCount.ToString());
+                        this.curPage.SetFieldValue(inputs[2], this.CurrentHouseData.HouseType.ToiletCount.ToString());
                     }
                     else if (title.Contains("租金："))
                     {
-                        var tas = ele.GetElementsByTagName("input");
+                        var inputs = ele.GetElementsByTagName("input");
                         // Price is truncated to a whole number, so 1250.8 is sent as 1250. The
                         // row's second select takes the payment text.
-                        this.curPage.SetFieldValue(tas[0],((int)this.CurrentHouseData.Price).ToString());
+                        this.curPage.SetFieldValue(inputs[0],((int)this.CurrentHouseData.Price).ToString());
                         var selects = ele.GetElementsByTagName("select");
                         this.curPage.SetSelectByText(selects[1], CurrentHouseData.RentData.Payment.ToUpperString(), 1);
                     }
                     else if (title.Contains("售价："))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], ((int)this.CurrentHouseData.Price).ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], ((int)this.CurrentHouseData.Price).ToString());
                         var selects = ele.GetElementsByTagName("select");
                         // The sale row's first select is set by its option value, not its text.
                         this.curPage.SetSelectByValue(selects[0],"万元/套",2);
                     }
                     else if (title.Contains("楼层："))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], this.CurrentHouseData.HouseFloor.ProFloor.ToString());
-                        this.curPage.SetFieldValue(tas[1], this.CurrentHouseData.HouseFloor.FloorNum.ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], this.CurrentHouseData.HouseFloor.ProFloor.ToString());
+                        this.curPage.SetFieldValue(inputs[1], this.CurrentHouseData.HouseFloor.FloorNum.ToString());
                     }
                     else if (title.Contains("面积："))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], ((int)this.CurrentHouseData.BuildArea).ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], ((int)this.CurrentHouseData.BuildArea).ToString());
                         // The rent form keeps build type, fitment and orientation selects in the
                         // area row. The sale form keeps fitment and orientation in the year row,
                         // hence the two DataType checks.
@@ -201,8 +201,8 @@ namespace HouseClient
                     }
                     else if (title.Contains("建筑年代："))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], (this.CurrentHouseData.HouseAge).ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], this.CurrentHouseData.HouseAge.ToString());
                         if (this.CurrentHouseData.DataType == HouseDataType.Sell)
                         {
                             var sels = ele.GetElementsByTagName("select");
@@ -212,16 +212,16 @@ namespace HouseClient
                     }
                     else if (title.Contains("房屋配置："))
                     {
-                        var tas = ele.GetElementsByTagName("input");
+                        var inputs = ele.GetElementsByTagName("input");
                         // The checkbox group starting at the row's first input is ticked from
                         // RentData.HouseHave.
-                        this.curPage.SelectedCheckboxByValues(tas[0], CurrentHouseData.RentData.HouseHave);
+                        this.curPage.SelectedCheckboxByValues(inputs[0], CurrentHouseData.RentData.HouseHave);
                     }
                     else if (title.Contains("内容："))
                     {
-                        var tas = ele.GetElementsByTagName("textarea");
+                        var textAreas = ele.GetElementsByTagName("textarea");
                         // Plain ContentText is used, cut to 9000.
-                        curPage.SetFieldValue(tas[0], CrawlHelper.SubString(CurrentHouseData.ContentText,9000));
+                        curPage.SetFieldValue(textAreas[0], CrawlHelper.SubString(CurrentHouseData.ContentText,9000));
                     }
                 }
             }

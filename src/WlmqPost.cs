@@ -227,121 +227,121 @@ namespace HouseClient
                         // and closing p tags are dropped. GetInnerText strips the remaining
                         // markup, and the text is trimmed and cut to 2000 by
                         // CrawlHelper.SubString.
-                        var tas = ele.GetElementsByTagName("textarea");
+                        var textAreas = ele.GetElementsByTagName("textarea");
                         Regex reg = new Regex("<br>|<p>", RegexOptions.IgnoreCase);
                         string content = reg.Replace(this.CurrentHouseData.Content, "\r\n");
                         reg = new Regex("</p>",RegexOptions.IgnoreCase);
                         content = reg.Replace(content, string.Empty);
                         content = HouseHelper.Instance.GetInnerText(content).Trim();
-                        this.curPage.SetFieldValue(tas[0], CrawlHelper.SubString(content, 2000));
+                        this.curPage.SetFieldValue(textAreas[0], CrawlHelper.SubString(content, 2000));
                     }
                     else if (title.Contains("标题"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], CrawlHelper.SubString(this.CurrentHouseData.Title,25));
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(this.CurrentHouseData.Title,25));
                     }
                     else if (title.Contains("小区名称"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], CrawlHelper.SubString(this.CurrentHouseData.AreaName,8));
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(this.CurrentHouseData.AreaName,8));
                     }
                     else if (title.Contains("名称"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], CrawlHelper.SubString(this.CurrentHouseData.AreaName, 8));
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(this.CurrentHouseData.AreaName, 8));
                     }
                     else if (title.Contains("行业"))
                     {
-                        var tas = ele.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(tas[0],this.CurrentHouseData.ShopData.Type,1);
+                        var selects = ele.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(selects[0],this.CurrentHouseData.ShopData.Type,1);
                     }
                     else if (title.Contains("类别"))
                     {
-                        var tas = ele.GetElementsByTagName("select");
+                        var selects = ele.GetElementsByTagName("select");
                         if (this.CurrentHouseData.IsOtherHouse)
                         {
-                            this.curPage.SetSelectByText(tas[0], (this.CurrentHouseData.SubTypeName), 1);
+                            this.curPage.SetSelectByText(selects[0], this.CurrentHouseData.SubTypeName, 1);
                         }
                         else if (this.CurrentHouseData.SubType == HouseDataSubType.Shop)
                         {
-                            this.curPage.SetSelectByText(tas[0], this.CurrentHouseData.ShopData.Type, 1);
+                            this.curPage.SetSelectByText(selects[0], this.CurrentHouseData.ShopData.Type, 1);
                         }
                         else if (this.CurrentHouseData.SubType == HouseDataSubType.Office)
                         {
-                            this.curPage.SetSelectByText(tas[0], this.CurrentHouseData.OfficeData.Type, 1);
+                            this.curPage.SetSelectByText(selects[0], this.CurrentHouseData.OfficeData.Type, 1);
                         }
                         else
                         {
                             if (this.CurrentHouseData.DataType == HouseDataType.Sell)
                             {
-                                this.curPage.SetSelectByText(tas[0], (this.CurrentHouseData.SubTypeName), 1);
+                                this.curPage.SetSelectByText(selects[0], this.CurrentHouseData.SubTypeName, 1);
                             }
                             else
                             {
-                                this.curPage.SetSelectByText(tas[0], (this.CurrentHouseData.RentData.RentTypeString), 1);
+                                this.curPage.SetSelectByText(selects[0], this.CurrentHouseData.RentData.RentTypeString, 1);
                             }
                         }
                     }
                     else if (title.Contains("户型"))
                     {
-                        var tas = ele.GetElementsByTagName("select");
-                        // RoomCount is converted by CrawlHelper.CovertIntToToUpper before it is
+                        var selects = ele.GetElementsByTagName("select");
+                        // RoomCount is converted by CrawlHelper.ConvertIntToUpper before it is
                         // matched against option text.
-                        this.curPage.SetSelectByText(tas[0], (CrawlHelper.CovertIntToToUpper(CurrentHouseData.HouseType.RoomCount)),-1);
+                        this.curPage.SetSelectByText(selects[0], CrawlHelper.ConvertIntToUpper(CurrentHouseData.HouseType.RoomCount),-1);
                     }
                     else if (title.Contains("楼层"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], CurrentHouseData.HouseFloor.ProFloor.ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CurrentHouseData.HouseFloor.ProFloor.ToString());
                     }
                     else if (title.Contains("总层数"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], CurrentHouseData.HouseFloor.FloorNum.ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CurrentHouseData.HouseFloor.FloorNum.ToString());
                     }
                     else if (title.Contains("建筑年代"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], CurrentHouseData.HouseAge.ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], CurrentHouseData.HouseAge.ToString());
                     }
                     else if (title.Contains("装修情况"))
                     {
-                        var tas = ele.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(tas[0],this.CurrentHouseData.ShortGanjiFitmentType,1);
+                        var selects = ele.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(selects[0],this.CurrentHouseData.ShortGanjiFitmentType,1);
                     }
                     else if (title.Contains("面积"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0],this.CurrentHouseData.BuildArea.ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0],this.CurrentHouseData.BuildArea.ToString());
                     }
                     else if (title.Contains("日租金"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], (this.CurrentHouseData.Price/this.CurrentHouseData.BuildArea/30).ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], (this.CurrentHouseData.Price/this.CurrentHouseData.BuildArea/30).ToString());
                     }
                     else if (title.Contains("租金"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], this.CurrentHouseData.Price.ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], this.CurrentHouseData.Price.ToString());
                     }
                     else if (title.Contains("总价"))
                     {
-                        var tas = ele.GetElementsByTagName("input");
-                        this.curPage.SetFieldValue(tas[0], this.CurrentHouseData.Price.ToString());
+                        var inputs = ele.GetElementsByTagName("input");
+                        this.curPage.SetFieldValue(inputs[0], this.CurrentHouseData.Price.ToString());
                     }
                     else if (title.Contains("联系方式"))
                     {
-                        var tas = ele.GetElementsByTagName("textarea");
-                        this.curPage.SetFieldValue(tas[0], "联系人：" + DisplayName + "\r\n" + "电话：" + MobileNo);
+                        var textAreas = ele.GetElementsByTagName("textarea");
+                        this.curPage.SetFieldValue(textAreas[0], "联系人：" + DisplayName + "\r\n" + "电话：" + MobileNo);
                     }
                     else if (title.Contains("区域"))
                     {
                         // The district select is set from Wymc. Its chosen value is then posted as
                         // area_id to the sub-area AJAX endpoint with the XMLHttpRequest header,
                         // and the reply's sub table of id-to-name pairs decides son_area.
-                        var tas = ele.GetElementsByTagName("select");
-                        this.curPage.SetSelectByText(tas[0],this.CurrentHouseData.Wymc,1);
-                        var field = this.curPage.GetFieldByHtmlElement(tas[0]);
+                        var selects = ele.GetElementsByTagName("select");
+                        this.curPage.SetSelectByText(selects[0],this.CurrentHouseData.Wymc,1);
+                        var field = this.curPage.GetFieldByHtmlElement(selects[0]);
                         string url = "http://www.wlmq.com/global/ajax/son_area.html";
                         // This local page only carries the AJAX request and shadows the field.
                         // son_area is written to this.curPage below.
@@ -414,7 +414,7 @@ namespace HouseClient
                 // text.
                 if (html.Contains("发布成功") || (html.Contains("编辑") && html.Contains("删除")))
                 {
-                    string carId = null;
+                    string houseId = null;
                     string previewUrl = null;
                     // The first link in the user's ad list whose href contains /preview/ is taken
                     // as the new ad. Its URL is resolved against CurUrl, and its id comes from
@@ -424,15 +424,15 @@ namespace HouseClient
                     var doc = Openlab.Utils.Html.HtmlDocument.Create(html);
                     foreach (HtmlElement ele in doc.GetElementsByTagName("a"))
                     {
-                        var str = ele.GetAttributeString("href", string.Empty);
-                        if (str.Contains("/preview/"))
+                        var href = ele.GetAttributeString("href", string.Empty);
+                        if (href.Contains("/preview/"))
                         {
-                            previewUrl = HousePostBase.GetContextUrl(CurUrl, str);
-                            carId = HouseIdHelper.Substring(str, '/', '.');
+                            previewUrl = HousePostBase.GetContextUrl(CurUrl, href);
+                            houseId = HouseIdHelper.Substring(href, '/', '.');
                             break;
                         }
                     }
-                    ItemPostStop(HousePostStatus.Create(true, previewUrl, carId));
+                    ItemPostStop(HousePostStatus.Create(true, previewUrl, houseId));
                 }
                 else
                 {

@@ -134,7 +134,7 @@ namespace Tests
             Assert.False(CrawlHelper.TrySubString(null, "a", "b", ref r));
             Assert.Equal("/m.asp", r);
             Assert.Equal("阳光", CrawlHelper.SubString("阳光小区", 2));
-            Assert.Equal("二十三", CrawlHelper.CovertIntToToUpper(23));
+            Assert.Equal("二十三", CrawlHelper.ConvertIntToUpper(23));
         }
 
         [Fact]

@@ -108,7 +108,7 @@ namespace HouseClient
         /// <summary>押N付M in Chinese numerals, e.g. 押一付三.</summary>
         public string ToUpperString()
         {
-            return "押" + Openlab.Utils.Html.CrawlHelper.CovertIntToToUpper(DepositNum) + "付" + Openlab.Utils.Html.CrawlHelper.CovertIntToToUpper(PayNum);
+            return "押" + Openlab.Utils.Html.CrawlHelper.ConvertIntToUpper(DepositNum) + "付" + Openlab.Utils.Html.CrawlHelper.ConvertIntToUpper(PayNum);
         }
     }
 

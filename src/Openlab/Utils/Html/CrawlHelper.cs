@@ -45,7 +45,7 @@ namespace Openlab.Utils.Html
         }
 
         /// <summary>text without markup and without characters other than letters, digits and spaces.</summary>
-        public static string Filter1(string text)
+        public static string FilterSpecialChars(string text)
         {
             string plain = Regex.Replace(text ?? string.Empty, "<[^>]*>", string.Empty);
             return new string(plain.Where(c => char.IsLetterOrDigit(c) || c == ' ').ToArray());
@@ -58,7 +58,7 @@ namespace Openlab.Utils.Html
         }
 
         /// <summary>A number from 0 to 99 in Chinese numerals: 3 gives 三, 12 gives 十二, 20 gives 二十.</summary>
-        public static string CovertIntToToUpper(int number)
+        public static string ConvertIntToUpper(int number)
         {
             const string digits = "零一二三四五六七八九";
             if (number < 10)
