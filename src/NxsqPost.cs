@@ -94,8 +94,8 @@ namespace HouseClient
 
             // Anything else counts as a failed login, and the extracted message is passed to
             // LoginCallback.
-            string errorMesage = this.GetErrorMessage(body, "LoginProc");
-            LoginCallback(false, errorMesage);
+            string errorMessage = this.GetErrorMessage(body, "LoginProc");
+            LoginCallback(false, errorMessage);
         }
 
         /// <summary>
@@ -381,21 +381,21 @@ namespace HouseClient
                         // Each image is sent as a multipart post in the FileName field, with the
                         // form page as referrer.
                         string postBody = base.UploadImage(image, dic, null, uploadUrl, this.CurUrl, "FileName", "image/jpeg");
-                        TextField field2 = this.curPage.GetFieldByName("esfpic");
-                        string kkUrl = null;
+                        TextField picField = this.curPage.GetFieldByName("esfpic");
+                        string picPath = null;
                         // The stored path is read from the script after ".value+'". The first path
                         // sets esfpic and later ones are appended with "|", so three uploads give
                         // a|b|c.
-                        if (CrawlHelper.TrySubString(postBody, ".value+'", "'", ref kkUrl))
+                        if (CrawlHelper.TrySubString(postBody, ".value+'", "'", ref picPath))
                         {
-                            if (field2 == null
-                                || string.IsNullOrEmpty(field2.FieldValue))
+                            if (picField == null
+                                || string.IsNullOrEmpty(picField.FieldValue))
                             {
-                                this.curPage.SetValue("esfpic", kkUrl);
+                                this.curPage.SetValue("esfpic", picPath);
                             }
                             else
                             {
-                                field2.FieldValue += ("|" + kkUrl);
+                                picField.FieldValue += ("|" + picPath);
                             }
                             index++;
                         }

@@ -270,8 +270,6 @@ namespace HouseClient
                 curPage.GetFieldByName(imgInputName).FieldValue = imageCode;
             }
 
-            StringBuilder sb = new StringBuilder(256);
-
             string url = GetContextUrl(CurUrl, curPage.Form.GetAttributeString("action", string.Empty));
             string html = null;
             PostHelper.PostForm(url, CurUrl, curPage, null, ref html);

@@ -148,12 +148,7 @@ namespace HouseClient
         string GetErrorMsg(string body, string tag)
             {
             string msg = null;
-
-            if (string.IsNullOrEmpty(msg))
-                {
-
-                CrawlHelper.TrySubString(body, "alert('", "')", ref  msg);
-                }
+            CrawlHelper.TrySubString(body, "alert('", "')", ref  msg);
 
 
 
@@ -301,12 +296,12 @@ namespace HouseClient
                         string urlArea = "http://www.xjfc.com.cn/SJY/Front/Project/interfaces/getprojlist.aspx?key=" + areakey + "&0." + new Random().Next().ToString();
 
                         string bodyarea = string.Empty;
-                        string err = string.Empty;
+                        string responseUrl = string.Empty;
 
-                        Dictionary<string, string> ps = new Dictionary<string, string>();
-                        ps.Add("Content-Type", "Application/xml; charset=gb2312");
+                        Dictionary<string, string> headers = new Dictionary<string, string>();
+                        headers.Add("Content-Type", "Application/xml; charset=gb2312");
 
-                        PostHelper.DownloadString(urlArea, this.CurUrl, ps, ref bodyarea, ref err);
+                        PostHelper.DownloadString(urlArea, this.CurUrl, headers, ref bodyarea, ref responseUrl);
 
 
                         // A reply that contains a <Table> element counts as a match, and its first
@@ -336,18 +331,18 @@ namespace HouseClient
                         {
 
 
-                        string str2 = string.Empty;
+                        string district = string.Empty;
                         List<HtmlElement> ips = item.GetElementsByTagName("input");
 
                         // Downloads the site's district script and cuts out the literal after
                         // "Districts=". The replace chain below quotes its bare keys and
                         // single-quoted values so that JSON.JsonDecode can read it as a list of
                         // objects.
-                        string cityUrl = PostHelper.DownloadString(GetContextUrl(this.CurUrl, "http://www.xjfc.com.cn/sjy/js/common/create/city.js?v=20121101&_veri=20121009"), this.CurUrl);
-                        if (!string.IsNullOrEmpty(cityUrl))
+                        string cityJs = PostHelper.DownloadString(GetContextUrl(this.CurUrl, "http://www.xjfc.com.cn/sjy/js/common/create/city.js?v=20121101&_veri=20121009"), this.CurUrl);
+                        if (!string.IsNullOrEmpty(cityJs))
                             {
-                            CrawlHelper.TrySubString(cityUrl, "Districts=", ";", ref   cityUrl);
-                            cityUrl = cityUrl.Replace("{", "{\"")
+                            CrawlHelper.TrySubString(cityJs, "Districts=", ";", ref   cityJs);
+                            cityJs = cityJs.Replace("{", "{\"")
                               .Replace(":", "\":\"")
                                .Replace(":\"'", "\":\"")
                                 .Replace("',", "\",\"")
@@ -355,8 +350,8 @@ namespace HouseClient
                                  .Replace("\"\"", "\"");
 
 
-                            ArrayList dicts = JSON.JsonDecode(cityUrl) as ArrayList;
-                            string areaName = string.Empty;
+                            ArrayList dicts = JSON.JsonDecode(cityJs) as ArrayList;
+                            string firstDistrict = string.Empty;
                             // Keeps the first district whose name matches the listing's Wymc
                             // according to CrawlHelper.ContainsString. With no match it uses the
                             // first district in the list, and if the script can't be downloaded it
@@ -365,33 +360,33 @@ namespace HouseClient
                                 {
                                 Hashtable ht = node as Hashtable;
 
-                                if (string.IsNullOrEmpty(areaName))
+                                if (string.IsNullOrEmpty(firstDistrict))
                                     {
-                                    areaName = ht["name"].ToString();
+                                    firstDistrict = ht["name"].ToString();
                                     }
                                 if (CrawlHelper.ContainsString(ht["name"].ToString(), CurrentHouseData.Wymc))
                                     {
-                                    str2 = ht["name"].ToString();
+                                    district = ht["name"].ToString();
                                     break;
                                     }
 
                                 }
 
-                            if (string.IsNullOrEmpty(str2))
+                            if (string.IsNullOrEmpty(district))
                                 {
-                                str2 = areaName;
+                                district = firstDistrict;
                                 }
                             }
                         else
-                            str2 = CurrentHouseData.Wymc;
+                            district = CurrentHouseData.Wymc;
 
 
 
 
                         // The same district text is written to three field names.
-                        this.curPage.SetValue("td_DISTRICT", str2);
-                        this.curPage.SetValue("district", str2);
-                        this.curPage.SetValue("input_y_str_DISTRICT", str2);
+                        this.curPage.SetValue("td_DISTRICT", district);
+                        this.curPage.SetValue("district", district);
+                        this.curPage.SetValue("input_y_str_DISTRICT", district);
 
 
 
@@ -621,15 +616,13 @@ namespace HouseClient
 
 
                 //图片
-                List<HouseImage> lifes = this.CurrentHouseData.AllImages;
+                List<HouseImage> images = this.CurrentHouseData.AllImages;
                 // Per-type counters cap the uploads. A floor plan is skipped once 4 have been
                 // counted, and interior and exterior photos once 11 each; images of other types
                 // aren't counted and are always uploaded.
                 int limit_hx = 0;
                 int limit_sr = 0;
                 int limit_wj = 0;
-
-                string imgs = string.Empty;
 
                 string imgposturl = "http://www.xjfc.com.cn/SJY/Front/uploadimg/upimage.aspx";
 
@@ -642,7 +635,7 @@ namespace HouseClient
                 string imgsr = string.Empty;
                 string imgwj = string.Empty;
 
-                foreach (HouseImage hi in lifes)
+                foreach (HouseImage hi in images)
                     {
                     if (hi.ImageType == HouseImageEnum.HxTu)
                         {
@@ -668,20 +661,16 @@ namespace HouseClient
 
 
                     HousePostWebPage page = HousePostWebPage.Create(imageBody);
-                    FileTextField imageField1 = new FileTextField(null, hi, "file", "image/jpeg");
-                    page.AddField(imageField1);
+                    FileTextField imageField = new FileTextField(null, hi, "file", "image/jpeg");
+                    page.AddField(imageField);
                     page.SetValue("btnSubmit", " 上 传 ");
-
-                    string imageUrl = imgposturl;
-
-
 
                     string responseBody = string.Empty;
 
                     // Waits 7 seconds before each upload, so ten photos add 70 seconds to one
                     // post.
                     Thread.Sleep(7 * 1000);
-                    PostHelper.UploadImages(imageUrl, imageUrl, page, null, ref    responseBody);
+                    PostHelper.UploadImages(imgposturl, imgposturl, page, null, ref    responseBody);
                     // A successful upload is recognised by the script the upload page returns for
                     // its parent frame, and the quoted path in window.parent.loadimage('...') is
                     // the stored image. A reply without it leaves that image out of the lists
@@ -690,10 +679,10 @@ namespace HouseClient
                         {
                         string path = "";
                         CrawlHelper.TrySubString(responseBody, "window.parent.loadimage('", "'", ref    path);
-                        TextField filed = this.curPage.GetFieldByName("input_titleimg");
+                        TextField titleField = this.curPage.GetFieldByName("input_titleimg");
                         // The first successful upload becomes the cover image, unless
                         // input_titleimg already holds a value.
-                        if (!(filed != null && !string.IsNullOrEmpty(filed.FieldValue)))
+                        if (!(titleField != null && !string.IsNullOrEmpty(titleField.FieldValue)))
                             {
 
                             this.curPage.SetValue("input_titleimg", GetContextUrl(this.CurUrl, path));
@@ -895,11 +884,6 @@ namespace HouseClient
         /// </summary>
         protected override void RefreshHouseData()
         {
-
-
-            Random rd = new Random();
-
-
 
 
             string urltype ="";

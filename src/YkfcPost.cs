@@ -63,8 +63,8 @@ namespace HouseClient
             }
             else
             {
-                string errorMesage = GetErrorMsg(body, "LoginProc:");
-                LoginCallback(false, errorMesage);
+                string errorMessage = GetErrorMsg(body, "LoginProc:");
+                LoginCallback(false, errorMessage);
             }
         }
 
@@ -77,11 +77,7 @@ namespace HouseClient
         private string GetErrorMsg(string body, string tag)
         {
             string message = null;
-
-            if (string.IsNullOrEmpty(message))
-            {
-                CrawlHelper.TrySubString(body, "alert('", "'", ref message);
-            }
+            CrawlHelper.TrySubString(body, "alert('", "'", ref message);
 
             if (string.IsNullOrEmpty(message))
             {
@@ -130,8 +126,7 @@ namespace HouseClient
         protected override void RefreshHouseData()
         {
             string type = this.CurrentHouseData.DataType == HouseDataType.Sale ? "cs" : "cz";
-            string url = this.sellUrl;
-            string postUrl = HousePostBase.GetContextUrl(url, "/hy/" + type + "_view.php?sid="+ this.CurDataRefId +"&page=1");
+            string postUrl = HousePostBase.GetContextUrl(this.sellUrl, "/hy/" + type + "_view.php?sid="+ this.CurDataRefId +"&page=1");
             string body = this.PostHelper.DownloadString(postUrl, this.CurUrl);
             if (body.Contains("刷新成功"))
             {
