@@ -614,7 +614,7 @@ namespace HouseClient
 
         /// <summary>
         /// Uploads at most the first six images, one request each, with the same fixed form
-        /// parames.
+        /// parameters.
         /// </summary>
         private void UploadImages()
         {
